@@ -1,0 +1,5 @@
+namespace MivoRa;
+internal sealed class Entry{
+ public string Hash{get;set;}="";public string Day{get;set;}="";public string Ip{get;set;}="";public string Path{get;set;}="";public string Method{get;set;}="";public string Agent{get;set;}="";public string Ref{get;set;}="";
+ public int Status{get;set;}public long Bytes{get;set;}public long Time{get;set;}public bool Bot{get;set;}public bool Scan{get;set;}
+}
