@@ -156,7 +156,7 @@ namespace MivoRa
                     try
                     {
                         using var response = await geoHttp.GetAsync("https://ipwho.is/" + Uri.EscapeDataString(ip), ct);
-                        if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+                        if (response.StatusCode == (System.Net.HttpStatusCode)429)
                         {
                             rateLimited = true;
                             return;
@@ -304,8 +304,8 @@ namespace MivoRa
                     using var response = await geoUpdateHttp.GetAsync(sourceUri, HttpCompletionOption.ResponseHeadersRead);
                     response.EnsureSuccessStatusCode();
                     long? total = response.Content.Headers.ContentLength;
-                    await using (var input = await response.Content.ReadAsStreamAsync())
-                    await using (var output = File.Create(tmp))
+                    using (var input = await response.Content.ReadAsStreamAsync())
+                    using (var output = File.Create(tmp))
                     {
                         var buffer = new byte[128 * 1024];
                         long received = 0;
@@ -327,9 +327,9 @@ namespace MivoRa
                         if (!actual.Equals(sha256, StringComparison.OrdinalIgnoreCase))
                             throw new InvalidDataException("SHA-256 mismatch");
                     }
-                    await using (var output = File.OpenRead(tmp))
-                    await using (var gzip = new System.IO.Compression.GZipStream(output, System.IO.Compression.CompressionMode.Decompress))
-                    await using (var unpackedStream = File.Create(unpacked))
+                    using (var output = File.OpenRead(tmp))
+                    using (var gzip = new System.IO.Compression.GZipStream(output, System.IO.Compression.CompressionMode.Decompress))
+                    using (var unpackedStream = File.Create(unpacked))
                         await gzip.CopyToAsync(unpackedStream);
                     using (var reader = new DatabaseReader(unpacked, FileAccessMode.MemoryMapped))
                         _ = reader.Metadata.DatabaseType;

@@ -96,7 +96,7 @@ sealed partial class MainForm : Form
     readonly WorldMapPanel worldMap = new() { Dock = DockStyle.Fill };
     readonly WheelRoutedListBox locationList = new WheelRoutedListBox { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, IntegralHeight = false, DrawMode = DrawMode.OwnerDrawFixed };
     readonly WheelRoutedTextBox locationDetail = new WheelRoutedTextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.Vertical, Font = new("Segoe UI", 9.0f), WordWrap = false };
-    readonly List<(string Key, int Count, int Limited, List<string> Ips)> geoGroups = [];
+    readonly List<(string Name, int Requests, int Bots, List<string> Ips)> geoGroups = [];
     readonly Panel geoSidebar = new() { Dock = DockStyle.Fill };
     readonly Panel excludePage = new() { Dock = DockStyle.Fill };
     readonly Label geoInfo = new();
@@ -116,11 +116,12 @@ sealed partial class MainForm : Form
     readonly System.Windows.Forms.Timer scrollTimer = new() { Interval = 250 };
     readonly System.Windows.Forms.Timer clockTimer = new() { Interval = 1000 };
     readonly GradientTile[] metricTiles = new GradientTile[6];
-    readonly List<(string Day, int Entries, int Size)> chartDays = [];
-    readonly (int Theme, bool Polish, int ChartPeriod) initialUiSettings = ReadUiSettings();
+    List<(string Day, int Entries, int Size)> chartDays = [];
+    readonly (int Theme, bool Polish, int ChartPeriod) initialUiSettings;
 
     public MainForm()
     {
+        initialUiSettings = ReadUiSettings();
         Text = "WWW Log Analyzer";
         // Explicitly decode the app icon so the executable's icon is honored under Wine.
         using (var iconStream = typeof(MainForm).Assembly.GetManifestResourceStream("ixraTro.LogAnalyzer.AppIcon.ico"))

@@ -20,7 +20,7 @@ sealed partial class MainForm
         string minDay = minDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), maxDay = today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         DateTime latestDay = all.Count > 0 ? all.Max(e => DateTime.ParseExact(e.Day, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) : today;
         var selectedRange = SelectedDateRange(latestDay);
-        string selectedMinDay = selectedRange.start.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), selectedMaxDay = selectedRange.end.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        string selectedMinDay = selectedRange.Min.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), selectedMaxDay = selectedRange.Max.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         visible = all.Where(e => (period.SelectedIndex == 3 || string.CompareOrdinal(e.Day, minDay) >= 0 && string.CompareOrdinal(e.Day, maxDay) <= 0) && string.CompareOrdinal(e.Day, selectedMinDay) >= 0 && string.CompareOrdinal(e.Day, selectedMaxDay) <= 0 && PassesTrafficFilter(e)).ToList();
         int pages = visible.Count(Page), files = visible.Count(Download), estDownloads = visible.Where(Download).Select(e => $"{e.Ip}|{e.Agent}|{e.Path}|{e.Time / 1800}").Distinct().Count();
         string[] titles = [T("Żądania", "Requests"), T("Odsłony HTML", "HTML views"), "IP", T("Szacunkowe pobrania plików", "Estimated file downloads"), T("Boty", "Bots")];
@@ -145,7 +145,7 @@ sealed partial class MainForm
         var group = geoGroups[idx];
         DateTime latestDay = all.Count > 0 ? all.Max(e => DateTime.ParseExact(e.Day, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) : DateTime.Today;
         var selectedRange = SelectedDateRange(latestDay);
-        DateTime geoDayStart = selectedRange.start, geoDayEnd = selectedRange.end;
+        DateTime geoDayStart = selectedRange.Min, geoDayEnd = selectedRange.Max;
         var ips = all.Where(e => PassesTrafficFilter(e) && group.Ips.Contains(e.Ip) && string.CompareOrdinal(e.Day, geoDayStart.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) >= 0 && string.CompareOrdinal(e.Day, geoDayEnd.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) <= 0).GroupBy(e => e.Ip)
             .Select(g => (ip: g.Key, requests: g.Count(), bots: g.Count(e => e.Bot || e.Scan))).OrderByDescending(x => x.requests).ToList();
 

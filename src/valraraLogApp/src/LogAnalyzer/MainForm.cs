@@ -91,7 +91,7 @@ internal sealed partial class MainForm : Form
             }
         }
 
-        private void UpdateButtons()
+        private void SetNavigation()
         {
             for (int i = 0; i < navButtons.Count; i++)
             {
@@ -104,7 +104,7 @@ internal sealed partial class MainForm : Form
 
         private async void TabChanged(object? sender, EventArgs e)
         {
-            UpdateButtons();
+            SetNavigation();
             if (tabs.SelectedIndex == 8)
             {
                 RequestGeoLookup();
