@@ -22,7 +22,7 @@ internal sealed class ChartPanel:Control{
   }
   var plot=Rectangle.FromLTRB(70,44,Width-24,Height-44);
   if(plot.Width<20||plot.Height<20)return;
-  var max=Math.Max(1,days.Max(d=>Math.Max(d.Entries,d.Size)));
+  var max=(days.Max(d=>Math.Max(d.Entries,d.Size))+3)/4*4;// four grid steps of whole numbers
   using var grid=new Pen(Color.FromArgb(45,ThemePalette.Accent));
   for(var i=0;i<=4;i++){
    var y=plot.Bottom-plot.Height*i/4;
