@@ -12,12 +12,13 @@ sealed class App : IDisposable
     public readonly string Data;
     public readonly MainForm Form;
 
-    public App(string? data = null)
+    public App(string? data = null, Action<MainForm>? beforeShow = null)
     {
         Data = data ?? Path.Combine(Path.GetTempPath(), "loganalyzer-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Data);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
         Form = new MainForm();
+        beforeShow?.Invoke(Form);
         Form.Show();
         Pump();
     }
@@ -75,10 +76,20 @@ sealed class App : IDisposable
     public static List<string[]> Rows(DataGridView grid) =>
         grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value)).ToArray()).ToList();
 
-    public static void DoubleClick(DataGridView grid, int row)
+    public static void DoubleClick(DataGridView grid, int row) => Raise(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, row));
+
+    // What a person's mouse would make the control raise.
+    public static void Raise(Control control, string method, EventArgs e)
     {
-        typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(grid, [new DataGridViewCellEventArgs(0, row)]);
+        control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [e]);
         Pump();
+    }
+
+    public static void WaitFor(Func<bool> done, int seconds = 40)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done() && DateTime.UtcNow < until) Pump(50);
+        Assert.True(done(), "timed out");
     }
 
     // Runs an action that opens a modal dialog and answers it from a timer: a message box with its button,
@@ -105,6 +116,9 @@ sealed class App : IDisposable
 
     public void Dispose()
     {
+        // A lookup still running would go on reaching the stand-in after the window is gone.
+        Tree(Form).OfType<Button>().FirstOrDefault(b => b.Text is "Zatrzymaj sprawdzanie" or "Stop lookup")?.PerformClick();
+        Pump();
         Form.Dispose();
         Pump();
     }

@@ -184,9 +184,9 @@ public class SettingsJobTests
         // Xvfb has no window manager to maximise or minimise; the title bar still drags the window.
         var brand = app.Find<BrandHeader>();
         var start = app.Form.Location;
-        Raise(brand, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 100, 20, 0));
-        Raise(brand, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 140, 50, 0));
-        Raise(brand, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 140, 50, 0));
+        App.Raise(brand, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 100, 20, 0));
+        App.Raise(brand, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 140, 50, 0));
+        App.Raise(brand, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 140, 50, 0));
         Assert.NotEqual(start, app.Form.Location);
         var clock = app.Find<Label>(l => System.Text.RegularExpressions.Regex.IsMatch(l.Text, @"^\d\d\.\d\d\.\d{4}  \d\d:\d\d:\d\d$"));
         var time = clock.Text;
@@ -206,11 +206,5 @@ public class SettingsJobTests
         Assert.Equal(10, grid.FirstDisplayedScrollingRowIndex);
         app.Click("×");
         Assert.False(app.Form.Visible);
-    }
-
-    static void Raise(Control control, string method, EventArgs e)
-    {
-        control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [e]);
-        App.Pump();
     }
 }
