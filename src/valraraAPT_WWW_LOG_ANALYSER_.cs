@@ -534,7 +534,8 @@ sealed partial class MainForm : Form
                 ForeColor = Color.FromArgb(164, 183, 207),
                 Font = new("Segoe UI", 10, FontStyle.Regular),
                 Margin = new(0, 0, 7, 0),
-                Cursor = Cursors.Hand
+                Cursor = Cursors.Hand,
+                UseMnemonic = false
             };
             navButton.FlatAppearance.BorderSize = 0;
             navButton.Click += (_, _) => tabs.SelectedIndex = index;

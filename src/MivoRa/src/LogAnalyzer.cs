@@ -175,7 +175,7 @@ namespace MivoRa
             titleBar = bar;
             var brand = new BrandHeader { Dock = DockStyle.Fill, BackColor = bg };
 
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 152, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, BackColor = bg };
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 152, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, BackColor = Color.Transparent };
             buttons.Controls.Add(WindowButton("—", (_, _) => WindowState = FormWindowState.Minimized));
             buttons.Controls.Add(WindowButton("□", (_, _) => WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized));
             buttons.Controls.Add(WindowButton("×", (_, _) => Close(), true));
