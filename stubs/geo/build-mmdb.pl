@@ -8,7 +8,7 @@ use MaxMind::DB::Writer::Tree;
 
 my ($table, $out) = @ARGV;
 open my $in, '<:raw', $table or die "$table: $!";
-my $places = decode_json(do { local $/; <$in> });
+my $places = decode_json(do { local $/; <$in> })->{places};
 my %types = (country => 'map', subdivisions => ['array', 'map'], city => 'map', location => 'map',
     names => 'map', en => 'utf8_string', latitude => 'double', longitude => 'double');
 my $tree = MaxMind::DB::Writer::Tree->new(

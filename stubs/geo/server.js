@@ -9,7 +9,7 @@ const crypto = require('crypto'), fs = require('fs'), https = require('https'), 
 const run = process.argv[2];
 const limit = process.env.GEO_LIMIT ? Number(process.env.GEO_LIMIT) : Infinity;
 const updates = process.env.GEO_UPDATES !== '0';
-const places = JSON.parse(fs.readFileSync(path.join(__dirname, 'places.json'), 'utf8')).map(place => {
+const places = JSON.parse(fs.readFileSync(path.join(__dirname, 'places.json'), 'utf8')).places.map(place => {
   const [address, prefix] = place.network.split('/');
   const family = net.isIPv6(address) ? 'ipv6' : 'ipv4';
   const range = new net.BlockList();
