@@ -127,6 +127,6 @@ sealed class App : IDisposable
 static class Log
 {
     // One Combined Log Format line for a day `daysAgo` before today.
-    public static string Line(string ip, int daysAgo, string path, int status = 200, string agent = "Mozilla/5.0 (X11; Linux x86_64) Firefox/120.0", string referrer = "-", string method = "GET", int second = 0) =>
-        $"{ip} - - [{DateTime.Today.AddDays(-daysAgo).AddHours(12).AddSeconds(second).ToString("dd/MMM/yyyy:HH:mm:ss", CultureInfo.InvariantCulture)} +0000] \"{method} {path} HTTP/1.1\" {status} 512 \"{referrer}\" \"{agent}\"";
+    public static string Line(string ip, int daysAgo, string path, int status = 200, string agent = "Mozilla/5.0 (X11; Linux x86_64) Firefox/120.0", string referrer = "-", int second = 0) =>
+        $"{ip} - - [{DateTime.Today.AddDays(-daysAgo).AddHours(12).AddSeconds(second).ToString("dd/MMM/yyyy:HH:mm:ss", CultureInfo.InvariantCulture)} +0000] \"GET {path} HTTP/1.1\" {status} 512 \"{referrer}\" \"{agent}\"";
 }

@@ -67,11 +67,10 @@ sealed partial class MainForm
             var line = raw.Trim();
             var match = Combined.Match(line);
             if (!match.Success) continue;
-            var hash = Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(line)));
-            if (hashes.Contains(hash)) continue;
             if (!DateTimeOffset.TryParseExact(match.Groups[2].Value, "dd/MMM/yyyy:HH:mm:ss zzz", CultureInfo.InvariantCulture, DateTimeStyles.None, out var when)) continue;
+            var hash = Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(line)));
+            if (!hashes.Add(hash)) continue;
             var request = match.Groups[3].Value.Split(' ');
-            hashes.Add(hash);
             added.Add(new Entry
             {
                 Hash = hash,
@@ -111,8 +110,8 @@ sealed partial class MainForm
     {
         using var dialog = new OpenFileDialog { Filter = T("Logi (*.log;*.txt)|*.log;*.txt", "Logs (*.log;*.txt)|*.log;*.txt"), Multiselect = true };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        foreach (var file in dialog.FileNames)
-            Import(File.ReadAllText(file));
+        // One import of all the chosen files, so the report is built once.
+        Import(string.Join("\n", dialog.FileNames.Select(File.ReadAllText)));
     }
 
     void ConfirmClearAllLogs()
