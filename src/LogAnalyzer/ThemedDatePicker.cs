@@ -9,11 +9,12 @@ internal sealed class ThemedDatePicker:DateTimePicker{
  [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
  public bool Polish{
   get=>polish;
-  set{polish=value;CustomFormat=value?"dd.MM.yyyy":"yyyy-MM-dd";}
+  set{polish=value;CustomFormat=value?"dd.MM.yyyy":"yyyy-MM-dd";Invalidate();}
  }
  public void ApplyTheme(){
   BackColor=CalendarMonthBackground=ThemePalette.Field;
-  ForeColor=CalendarForeColor=Color.White;
+  ForeColor=SystemColors.WindowText;//the field is painted in SystemColors.Window, whatever BackColor says
+  CalendarForeColor=Color.White;
   CalendarTitleBackColor=ThemePalette.Strong;
   CalendarTitleForeColor=Color.White;
   Invalidate();
