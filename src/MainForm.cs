@@ -196,6 +196,10 @@ namespace MivoRa
                     {
                         throw;
                     }
+                    catch (TaskCanceledException)
+                    {
+                        return;
+                    }
                     catch (HttpRequestException)
                     {
                         return;

@@ -182,7 +182,7 @@ sealed partial class MainForm : Form
         UpdateChartDateVisibility();
         clockTimer.Tick += (_, _) => footerClock.Text = DateTime.Now.ToString(polish ? "dd.MM.yyyy  HH:mm:ss" : "yyyy-MM-dd  HH:mm:ss", CultureInfo.InvariantCulture);
         clockTimer.Start();
-        footerClock.Text = DateTime.Now.ToString("dd.MM.yyyy  HH:mm:ss", CultureInfo.InvariantCulture);
+        footerClock.Text = DateTime.Now.ToString(polish ? "dd.MM.yyyy  HH:mm:ss" : "yyyy-MM-dd  HH:mm:ss", CultureInfo.InvariantCulture);
         Controls.Add(footer);
         footer.BringToFront();
 

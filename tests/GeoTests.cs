@@ -123,13 +123,15 @@ public class GeoTests
     }
 
     [Fact]
-    public void Clicking_a_pin_selects_its_place()
+    public void Clicking_a_pin_selects_its_place_the_detail_counts_the_period_and_the_wheel_scrolls_the_places()
     {
         using var app = new App();
-        Cache(app, ("1.1.1.1", "Australia", "Brisbane", -27.47, 153.03), ("81.2.69.160", "United Kingdom", "London", 51.51, -0.09));
+        Cache(app, Enumerable.Range(1, 40).Select(i => ("10.0.0." + i, "Country " + i, "", 0.0, 0.0))
+            .Append(("1.1.1.1", "Australia", "Brisbane", -27.47, 153.03)).Append(("81.2.69.160", "United Kingdom", "London", 51.51, -0.09)).ToArray());
         app.Dispose();
         using var again = new App(app.Data);
-        again.AddPasted(Lines.Skip(2).Take(2).ToArray());
+        again.AddPasted(Lines.Skip(2).Take(2).Append(Log.Line("1.1.1.1", 3, "/")).ToArray());
+        again.Choose("Dzisiaj");
         again.Click("Lokalizacja IP");
         var map = again.Find<WorldMapPanel>();
         var list = again.Find<WheelRoutedListBox>();
@@ -137,5 +139,14 @@ public class GeoTests
         App.Raise(map, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, (int)(map.Width / 2 + 153.03 / 360 * map.Width * 0.96), (int)(map.Height / 2 + 27.47 / 180 * map.Height * 0.9), 0));
         Assert.Equal("Australia / Brisbane  •  1", list.SelectedItem);
         Assert.Equal("1.1.1.1", map.SelectedIp);
+        Assert.Contains("1.1.1.xxx  •  1  •", again.Find<WheelRoutedTextBox>().Text);
+
+        again.AddPasted(Enumerable.Range(1, 40).Select(i => Log.Line("10.0.0." + i, 0, "/")).ToArray());
+        var scroll = list.Parent.Controls.OfType<ModernScrollBar>().Single();
+        var top = scroll.Value;
+        // A touchpad sends less than a notch (120) at a time.
+        for (int i = 0; i < 3; i++)
+            App.Raise(scroll, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 5, 5, -40));
+        Assert.Equal(top + SystemInformation.MouseWheelScrollLines, list.TopIndex);
     }
 }

@@ -1,6 +1,6 @@
 namespace MivoRa;
 internal sealed class ModernScrollBar:Control{
- int maximum,largeChange=1,value,dragOffset=-1;
+ int maximum,largeChange=1,value,dragOffset=-1,wheelRest;
  public ModernScrollBar(){
   SetStyle(ControlStyles.UserPaint|ControlStyles.OptimizedDoubleBuffer|ControlStyles.AllPaintingInWmPaint|ControlStyles.ResizeRedraw,true);
   Width=16;
@@ -20,7 +20,12 @@ internal sealed class ModernScrollBar:Control{
    ValueChanged?.Invoke(this,EventArgs.Empty);
   }
  }
- public void ScrollByWheel(int delta)=>Value-=delta/120*SystemInformation.MouseWheelScrollLines;
+ // Deltas below one notch (120) add up until they make a whole line.
+ public void ScrollByWheel(int delta){
+  wheelRest+=delta*SystemInformation.MouseWheelScrollLines;
+  Value-=wheelRest/120;
+  wheelRest%=120;
+ }
  Rectangle Thumb(){
   var track=Height-4;
   var size=Math.Max(24,track*largeChange/Math.Max(1,maximum+largeChange));
@@ -31,7 +36,7 @@ internal sealed class ModernScrollBar:Control{
   base.OnMouseDown(e);
   if(e.Button!=MouseButtons.Left)return;
   var thumb=Thumb();
-  if(thumb.Contains(3,e.Y))dragOffset=e.Y-thumb.Top;
+  if(thumb.Contains(3,e.Y)){dragOffset=e.Y-thumb.Top;Invalidate();}
   else Value+=e.Y<thumb.Top?-largeChange:largeChange;
  }
  protected override void OnMouseMove(MouseEventArgs e){
@@ -44,6 +49,7 @@ internal sealed class ModernScrollBar:Control{
  protected override void OnMouseUp(MouseEventArgs e){
   base.OnMouseUp(e);
   dragOffset=-1;
+  Invalidate();
  }
  protected override void OnPaint(PaintEventArgs e){
   e.Graphics.Clear(ThemePalette.Track);

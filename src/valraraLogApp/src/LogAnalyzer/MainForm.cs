@@ -98,7 +98,11 @@ internal sealed partial class MainForm : Form
                 bool active = tabs.SelectedIndex == i;
                 navButtons[i].BackColor = active ? ThemePalette.Strong : ThemePalette.Surface;
                 navButtons[i].ForeColor = active ? Color.White : Color.FromArgb(164, 183, 207);
+                var oldFont = navButtons[i].Font;
+                if (oldFont.Bold == active)
+                    continue;
                 navButtons[i].Font = new Font("Segoe UI", 10F, active ? FontStyle.Bold : FontStyle.Regular);
+                oldFont.Dispose();
             }
         }
 
