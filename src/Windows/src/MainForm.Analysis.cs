@@ -143,10 +143,7 @@ sealed partial class MainForm
         }
 
         var group = geoGroups[idx];
-        DateTime latestDay = all.Count > 0 ? all.Max(e => DateTime.ParseExact(e.Day, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) : DateTime.Today;
-        var selectedRange = SelectedDateRange(latestDay);
-        DateTime geoDayStart = selectedRange.Min, geoDayEnd = selectedRange.Max;
-        var ips = visible.Where(e => PassesTrafficFilter(e) && group.Ips.Contains(e.Ip) && string.CompareOrdinal(e.Day, geoDayStart.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) >= 0 && string.CompareOrdinal(e.Day, geoDayEnd.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) <= 0).GroupBy(e => e.Ip)
+        var ips = visible.Where(e => group.Ips.Contains(e.Ip)).GroupBy(e => e.Ip)
             .Select(g => (ip: g.Key, requests: g.Count(), bots: g.Count(e => e.Bot || e.Scan))).OrderByDescending(x => x.requests).ToList();
 
         var sb = new StringBuilder();
