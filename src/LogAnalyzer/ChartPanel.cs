@@ -2,14 +2,13 @@ using System.ComponentModel;
 namespace MivoRa;
 // The Chart page: requests and HTML views per day.
 internal sealed class ChartPanel:Control{
- List<(string Day,int Entries,int Size)> days=[];
+ List<(string Day,int Requests,int Views)> days=[];
  public ChartPanel(){
   SetStyle(ControlStyles.UserPaint|ControlStyles.OptimizedDoubleBuffer|ControlStyles.AllPaintingInWmPaint|ControlStyles.ResizeRedraw,true);
  }
  [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
  public bool Polish{get;set;}=true;
- // Entries are the day's requests, Size its HTML views.
- public void SetDate(List<(string Day,int Entries,int Size)> values){days=values;Invalidate();}
+ public void SetDays(List<(string Day,int Requests,int Views)> values){days=values;Invalidate();}
  protected override void OnPaint(PaintEventArgs e){
   var g=e.Graphics;
   g.Clear(ThemePalette.Surface);
@@ -22,7 +21,7 @@ internal sealed class ChartPanel:Control{
   }
   var plot=Rectangle.FromLTRB(70,44,Width-24,Height-44);
   if(plot.Width<20||plot.Height<20)return;
-  var max=(days.Max(d=>Math.Max(d.Entries,d.Size))+3)/4*4;// four grid steps of whole numbers
+  var max=(days.Max(d=>Math.Max(d.Requests,d.Views))+3)/4*4;// four grid steps of whole numbers
   using var grid=new Pen(Color.FromArgb(45,ThemePalette.Accent));
   for(var i=0;i<=4;i++){
    var y=plot.Bottom-plot.Height*i/4;
@@ -36,7 +35,7 @@ internal sealed class ChartPanel:Control{
   var labelEvery=(int)Math.Ceiling(days.Count/Math.Max(1f,plot.Width/80f));
   for(var i=0;i<days.Count;i++){
    float x=plot.Left+slot*i+slot*.1f;
-   float h1=plot.Height*days[i].Entries/(float)max,h2=plot.Height*days[i].Size/(float)max;
+   float h1=plot.Height*days[i].Requests/(float)max,h2=plot.Height*days[i].Views/(float)max;
    g.FillRectangle(requests,x,plot.Bottom-h1,bar,h1);
    g.FillRectangle(views,x+bar,plot.Bottom-h2,bar,h2);
    if(i%labelEvery==0)g.DrawString(days[i].Day,font,text,plot.Left+slot*i,plot.Bottom+6);

@@ -133,12 +133,12 @@ internal sealed partial class MainForm : Form
 
     private void UpdateChartPeriod()
     {
-        if (chartDays.Count == 0) { chart.SetDate([]); return; }
+        if (chartDays.Count == 0) { chart.SetDays([]); return; }
         var latest = DateTime.ParseExact(chartDays[^1].Day, "yyyy-MM-dd", CultureInfo.InvariantCulture);
         var range = SelectedDateRange(latest);
         string minDay = range.Min.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         string maxDay = range.Max.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        chart.SetDate(chartDays.Where(x => string.CompareOrdinal(x.Day, minDay) >= 0 && string.CompareOrdinal(x.Day, maxDay) <= 0).ToList());
+        chart.SetDays(chartDays.Where(x => string.CompareOrdinal(x.Day, minDay) >= 0 && string.CompareOrdinal(x.Day, maxDay) <= 0).ToList());
     }
     private void ReclassifyTraffic()
     {

@@ -116,7 +116,7 @@ sealed partial class MainForm : Form
     readonly System.Windows.Forms.Timer scrollTimer = new() { Interval = 250 };
     readonly System.Windows.Forms.Timer clockTimer = new() { Interval = 1000 };
     readonly GradientTile[] metricTiles = new GradientTile[6];
-    List<(string Day, int Entries, int Size)> chartDays = [];
+    List<(string Day, int Requests, int Views)> chartDays = [];
     readonly (int Theme, bool Polish, int ChartPeriod) initialUiSettings;
 
     public MainForm()
