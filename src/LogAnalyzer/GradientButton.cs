@@ -20,9 +20,9 @@ internal sealed class GradientClearButton:Button{
  protected override void OnPaint(PaintEventArgs e){
   var g=e.Graphics;
   g.SmoothingMode=SmoothingMode.AntiAlias;
-  var u=ThemePalette.ChartRequests;
-  var light=ControlPaint.Light(u,hovered?.30f:.13f);
-  var dark=ControlPaint.Dark(u,hovered?.08f:.24f);
+  var color=ThemePalette.ChartRequests;
+  var light=ControlPaint.Light(color,hovered?.30f:.13f);
+  var dark=ControlPaint.Dark(color,hovered?.08f:.24f);
   using(var br=new LinearGradientBrush(ClientRectangle,light,dark,LinearGradientMode.Vertical))
    g.FillRectangle(br,ClientRectangle);
   TextRenderer.DrawText(g,Text,Font,ClientRectangle,Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.SingleLine|TextFormatFlags.EndEllipsis);

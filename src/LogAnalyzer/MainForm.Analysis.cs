@@ -44,8 +44,8 @@ sealed partial class MainForm
         UpdateChartPeriod();
         RefreshDaysGrid(daysData);
 
-        var files2 = visible.Where(Download).GroupBy(DownloadFile, StringComparer.OrdinalIgnoreCase).OrderByDescending(g => g.Count()).Select(g => new[] { g.Key, Path.GetExtension(g.Key).TrimStart('.').ToUpperInvariant(), g.Count().ToString(), g.Select(e => $"{e.Ip}|{e.Agent}|{e.Path}|{e.Time / 1800}").Distinct().Count().ToString() });
-        SetGrid("Downloads", [T("Plik", "File"), T("Typ", "Type"), T("Żądania", "Requests"), T("Pobrania (szac.)", "Downloads (est.)")], files2);
+        var downloadRows = visible.Where(Download).GroupBy(DownloadFile, StringComparer.OrdinalIgnoreCase).OrderByDescending(g => g.Count()).Select(g => new[] { g.Key, Path.GetExtension(g.Key).TrimStart('.').ToUpperInvariant(), g.Count().ToString(), g.Select(e => $"{e.Ip}|{e.Agent}|{e.Path}|{e.Time / 1800}").Distinct().Count().ToString() });
+        SetGrid("Downloads", [T("Plik", "File"), T("Typ", "Type"), T("Żądania", "Requests"), T("Pobrania (szac.)", "Downloads (est.)")], downloadRows);
         SetGrid("Pages", [T("Ścieżka", "Path"), T("Żądania", "Requests")], visible.GroupBy(e => e.Path).OrderByDescending(g => g.Count()).Select(g => new[] { g.Key, g.Count().ToString() }));
         SetGrid("Sources", [T("Źródło", "Referrer"), T("Żądania", "Requests")], visible.Where(Page).GroupBy(e => Source(e.Ref) switch { "No referrer" => T("Brak źródła", "No referrer"), "Internal" => T("Wewnętrzne", "Internal"), var source => source }).OrderByDescending(g => g.Count()).Select(g => new[] { g.Key, g.Count().ToString() }));
         SetGrid("HTTP codes", [T("Kod", "Code"), T("Żądania", "Requests")], visible.GroupBy(e => e.Status).OrderByDescending(g => g.Count()).Select(g => new[] { g.Key.ToString(), g.Count().ToString() }));

@@ -206,8 +206,8 @@ sealed class WorldMapPanel : Control
             if (!rounded.Add($"{Math.Round(label.Lon)}:{Math.Round(label.Lat)}")) continue;
             var point = Project(label.Lon, label.Lat);
             string text = Polish ? label.Pl : label.En;
-            var font2 = continentLevel ? font : countryFont;
-            var size = g.MeasureString(text, font2);
+            var labelFont = continentLevel ? font : countryFont;
+            var size = g.MeasureString(text, labelFont);
             var bounds = new RectangleF(point.X - size.Width / 2, point.Y - size.Height / 2, size.Width, size.Height);
             if (bounds.Left < 4 || bounds.Right > Width - 4 || bounds.Top < 55 || bounds.Bottom > Height - 4) continue;
             int polygonIndex = -1;
@@ -218,7 +218,7 @@ sealed class WorldMapPanel : Control
                     var poly = Land[i];
                     if (!ContainsGeoPoint(poly, label.Lon, label.Lat) || usedPolygons.Contains(i)) continue;
                     var corners = new[] { new PointF(bounds.Left, bounds.Top), new PointF(bounds.Right, bounds.Top), new PointF(bounds.Left, bounds.Bottom), new PointF(bounds.Right, bounds.Bottom) };
-                    if (corners.All(c => { double cl = (c.X - Width / 2d - pan.X) / zoom * 360 / (Width * 0.96), ca = -((c.Y - Height / 2d - pan.Y) / zoom) * 180 / (Height * 0.9); return ContainsGeoPoint(poly, cl, ca); }))
+                    if (corners.All(c => { double lon = (c.X - Width / 2d - pan.X) / zoom * 360 / (Width * 0.96), lat = -((c.Y - Height / 2d - pan.Y) / zoom) * 180 / (Height * 0.9); return ContainsGeoPoint(poly, lon, lat); }))
                     {
                         polygonIndex = i;
                         break;
@@ -233,7 +233,7 @@ sealed class WorldMapPanel : Control
             {
                 occupied.Add(padded);
                 if (polygonIndex >= 0) usedPolygons.Add(polygonIndex);
-                g.DrawString(text, font2, continentLevel ? continentBrush : countryBrush, bounds.Location);
+                g.DrawString(text, labelFont, continentLevel ? continentBrush : countryBrush, bounds.Location);
             }
         }
     }
@@ -242,7 +242,7 @@ sealed class WorldMapPanel : Control
         base.OnPaint(e);
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (var radial = new LinearGradientBrush(ClientRectangle, ThemePalette.Surface, Color.FromArgb(25, ThemePalette.Accent), LinearGradientMode.Vertical)) g.FillRectangle(radial, ClientRectangle);
+        using (var background = new LinearGradientBrush(ClientRectangle, ThemePalette.Surface, Color.FromArgb(25, ThemePalette.Accent), LinearGradientMode.Vertical)) g.FillRectangle(background, ClientRectangle);
         using var grid = new Pen(Color.FromArgb(48, ThemePalette.Accent), 1);
         for (int lon = -150; lon <= 150; lon += 30) { var a = Project(lon, -90); var b = Project(lon, 90); g.DrawLine(grid, a, b); }
         for (int lat = -60; lat <= 60; lat += 30) { var a = Project(-180, lat); var b = Project(180, lat); g.DrawLine(grid, a, b); }
