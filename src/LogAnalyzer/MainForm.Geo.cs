@@ -512,13 +512,13 @@ namespace MivoRa
             ConfirmClearAllLogs();
         }
 
-        void MonthGridCellClick(object? sender, DataGridViewCellEventArgs e)
+        void MonthGridCellDoubleClick(object? sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex >= 0)
                 ToggleMonth(e.RowIndex);
         }
 
-        void BotGridCellClick(object? sender, DataGridViewCellEventArgs e)
+        void BotGridCellDoubleClick(object? sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex >= 0)
                 ToggleBotDetails(e.RowIndex);

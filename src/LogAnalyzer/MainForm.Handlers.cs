@@ -27,7 +27,7 @@ internal sealed partial class MainForm : Form
             detailScroll.ScrollByWheel(delta);
         }
 
-        private void LocationDetail_MouseWheel(object? sender, MouseEventArgs e)
+        private void LocationList_MouseWheel(object? sender, MouseEventArgs e)
         {
             locationScroll.ScrollByWheel(e.Delta);
         }
@@ -62,12 +62,12 @@ internal sealed partial class MainForm : Form
             SyncLocationScrolls();
         }
 
-        private void GeoView_Click(object? sender, EventArgs e)
+        private void LocationList_SelectedIndexChanged(object? sender, EventArgs e)
         {
             ShowGeoDetails();
         }
 
-        private void GeoView_Back(string ip)
+        private void WorldMap_PointSelected(string ip)
         {
             SelectGeoIp(ip);
         }
@@ -144,7 +144,7 @@ internal sealed partial class MainForm : Form
             }
         }
 
-        private void PasteBox_TextChanged(object? sender, EventArgs e)
+        private void ScrollTimer_Tick(object? sender, EventArgs e)
         {
             SyncPasteScroll();
             foreach ((DataGridView grid, ModernScrollBar scroller) in grids.Values.Zip(gridScrolls))
@@ -154,7 +154,7 @@ internal sealed partial class MainForm : Form
             SyncLocationScrolls();
         }
 
-        private void MainForm_Resize(object? sender, EventArgs e)
+        private void MainForm_Shown(object? sender, EventArgs e)
         {
             SyncPasteScroll();
             SyncLocationScrolls();
