@@ -455,8 +455,7 @@ namespace MivoRa
             if (e.Control && e.KeyCode == Keys.V && Clipboard.ContainsText())
             {
                 string text = Clipboard.GetText();
-                int selected = paste.SelectionLength;
-                if ((long)paste.TextLength - selected + text.Length > paste.MaxLength)
+                if ((long)paste.TextLength - paste.SelectionLength + text.Length > paste.MaxLength)
                 {
                     e.SuppressKeyPress = true;
                     MessageBox.Show(T("Wklejane logi przekraczają limit pola (10 mln znaków). Wczytaj je z pliku .log lub .txt.", "Pasted logs exceed the input limit (10 million characters). Import them from a .log or .txt file."));

@@ -13,8 +13,7 @@ internal sealed partial class MainForm : Form
             }
 
             int firstVisible = SendMessage(locationDetail.Handle, EM_GETFIRSTVISIBLELINE, 0, 0);
-            int delta = detailScroll.Value - firstVisible;
-            SendMessage(locationDetail.Handle, EM_LINESCROLL, 0, delta);
+            SendMessage(locationDetail.Handle, EM_LINESCROLL, 0, detailScroll.Value - firstVisible);
         }
 
         private void ScrollLocationPanel(int delta)
@@ -106,7 +105,7 @@ internal sealed partial class MainForm : Form
             }
         }
 
-        private async void TabChanged(object? sender, EventArgs e)
+        private void TabChanged(object? sender, EventArgs e)
         {
             SetNavigation();
             if (tabs.SelectedIndex == 8)
@@ -158,7 +157,7 @@ internal sealed partial class MainForm : Form
         {
             SyncPasteScroll();
             SyncLocationScrolls();
-            UpdateOfflineGeoAsync();
+            _ = UpdateOfflineGeoAsync();
         }
 
         private void GeoRetryTimer_Tick(object? sender, EventArgs e)
@@ -192,7 +191,7 @@ internal sealed partial class MainForm : Form
             geoRetryTimer.Dispose();
         }
 
-        private static string JsonText(string name, ref JsonElement root)
+        private static string JsonText(string name, JsonElement root)
         {
             if (!root.TryGetProperty(name, out JsonElement value) || value.ValueKind != JsonValueKind.String)
             {
@@ -201,7 +200,7 @@ internal sealed partial class MainForm : Form
             return value.GetString() ?? "";
         }
 
-        private static double? JsonDouble(string name, ref JsonElement root)
+        private static double? JsonDouble(string name, JsonElement root)
         {
             return root.TryGetProperty(name, out JsonElement value)
                 && value.ValueKind == JsonValueKind.Number

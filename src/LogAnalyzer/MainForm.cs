@@ -542,7 +542,7 @@ sealed partial class MainForm : Form
             navButtons.Add(navButton);
             nav.Controls.Add(navButton);
         }
-        tabs.SelectedIndexChanged += async (_, _) =>
+        tabs.SelectedIndexChanged += (_, _) =>
         {
             SetNavigation();
             if (tabs.SelectedIndex == 8) RequestGeoLookup();
