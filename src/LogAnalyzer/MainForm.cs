@@ -551,7 +551,7 @@ sealed partial class MainForm : Form
         language.SelectedIndexChanged += (_, _) => { polish = language.SelectedIndex == 0; ApplyLanguage(); SaveUiSettings(); };
         theme.SelectedIndexChanged += (_, _) => { ApplyTheme(); SaveUiSettings(); };
         root.Controls.Add(nav, 0, 4);
-        contentFrame = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(96, 165, 250), Padding = new(0, 2, 0, 0), Margin = new(0) };
+        contentFrame = new Panel { Dock = DockStyle.Fill, BackColor = accent, Padding = new(0, 2, 0, 0), Margin = new(0) };
         contentFrame.Controls.Add(tabs);
         root.Controls.Add(contentFrame, 0, 5);
         SetNavigation();
